@@ -1,0 +1,15 @@
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace CERTENROLLLib
+{
+    [TypeIdentifier("728ab348-217d-11da-b2a4-000e7bbb2b09", "CERTENROLLLib.AlgorithmFlags")]
+    public enum AlgorithmFlags
+    {
+        /// <summary>
+        /// Values follow CertEnroll numbering; only None is used here.
+        /// </summary>
+        AlgorithmFlagsNone,
+        AlgorithmFlagsWrap
+    }
+}
