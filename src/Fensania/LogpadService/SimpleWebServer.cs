@@ -131,9 +131,9 @@ namespace Fensania.LogpadService
                     bytes = compressed.ToArray();
                     context.Response.Headers["Content-Encoding"] = "gzip";
                 }
+                context.Response.StatusCode = 200;
                 context.Response.ContentLength64 = bytes.Length;
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.StatusCode = 200;
 
                 context.Response.OutputStream.Flush();
             }
@@ -189,7 +189,7 @@ namespace Fensania.LogpadService
 
         /// <summary>
         /// Creates a self-signed machine certificate, installs it in the machine store and writes
-        /// its base64 form to certificate.cer. Errors are logged only.
+        /// its PEM form to certificate.cer. Errors are logged only.
         /// </summary>
         void InstallCertificate()
         {
@@ -237,7 +237,7 @@ namespace Fensania.LogpadService
                 // The request is installed as its own response; AllowUntrustedCertificate lets a
                 // self-signed certificate be accepted.
                 enrollment.InstallResponse(InstallResponseRestrictionFlags.AllowUntrustedCertificate, csr, EncodingType.XCN_CRYPT_STRING_BASE64, ""); // no password
-                var x509 = enrollment[EncodingType.XCN_CRYPT_STRING_BASE64];
+                var x509 = enrollment[EncodingType.XCN_CRYPT_STRING_BASE64HEADER];
                 File.WriteAllText("certificate.cer", x509);
 
                 Log.Info("Certificate installed, public key saved");
