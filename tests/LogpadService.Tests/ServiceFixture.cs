@@ -13,7 +13,8 @@ using Xunit;
 namespace LogpadService.Tests
 {
     /// <summary>
-    /// Starts the service once, as the program does, from fresh data folders and no certificate.
+    /// Starts the service as the program does, from fresh data folders and no certificate, and
+    /// again over the same data.
     /// </summary>
     public class ServiceFixture : IDisposable
     {
@@ -40,9 +41,12 @@ namespace LogpadService.Tests
                 }
             });
             Start();
+            // A second start over the same data, as after a restart of the service.
+            Service.StopService();
+            Start();
         }
 
-        public void Start()
+        private void Start()
         {
             Service = new LogpadWindowsService();
             Service.StartService();

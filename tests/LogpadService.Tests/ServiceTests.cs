@@ -57,10 +57,8 @@ namespace LogpadService.Tests
         }
 
         [Fact]
-        public void ASecondStartKeepsTheDataAndMakesNoSecondAdmin()
+        public void ASecondStartFindsTheDataAndMakesNoSecondAdmin()
         {
-            service.Service.StopService();
-            service.Start();
             var token = service.Login("admin", "admin");
             Assert.Single(service.Api("GET", "Databases", token), database => (string)database["Name"] == "logs");
             Assert.Single(service.Api("GET", "SavedSearches", token), search => (string)search["Name"] == "All events");
