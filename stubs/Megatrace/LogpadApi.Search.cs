@@ -265,11 +265,11 @@ namespace Megatrace.LogpadServer
             var hits = export.Search.Hits;
             for (var written = 0; written < RowsPerCall && !export.Done; written++)
             {
+                var hit = hits[export.Rows++];
+                WriteCsvLine(export, export.Columns.Select(column => CsvValue(hit, column, export.Search.Database)));
                 export.Done = export.Rows >= hits.Count || export.Rows >= CombinedHitsCollector.MAX_DOCUMENTS_IN_EXPORT
                     || export.Csv.Length >= CombinedHitsCollector.MAX_MEGABYTES_IN_EXPORT * 1024L * 1024;
-                if (!export.Done) WriteCsvLine(export, export.Columns.Select(column => CsvValue(hits[export.Rows++], column, export.Search.Database)));
             }
-            export.Done = export.Done || export.Rows >= hits.Count;
             return new ExportStats { Rows = export.Rows, Bytes = export.Csv.Length, Done = export.Done };
         }
 
@@ -284,6 +284,7 @@ namespace Megatrace.LogpadServer
             var columns = (fields ?? "").Split(',').Select(field => field.Trim()).Where(field => field != "").ToArray();
             var export = exports[search.Id] = new ExportState { Search = search, Columns = columns.Length > 0 ? columns : new[] { "Timestamp", "Text" } };
             WriteCsvLine(export, export.Columns);
+            export.Done = search.Hits.Count == 0;
             return ExportRows(export);
         }
 
