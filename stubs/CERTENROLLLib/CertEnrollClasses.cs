@@ -43,10 +43,6 @@ namespace CERTENROLLLib
 
         public void InitializeFromAlgorithmName(ObjectIdGroupId GroupId, ObjectIdPublicKeyFlags KeyFlags, AlgorithmFlags AlgFlags, string strAlgorithmName)
         {
-            if (CryptoConfig.MapNameToOID(strAlgorithmName) == null)
-            {
-                throw new ArgumentException("Unknown algorithm " + strAlgorithmName);
-            }
             Name = strAlgorithmName;
         }
     }
@@ -105,19 +101,10 @@ namespace CERTENROLLLib
             return ToText(request.Raw, Encoding);
         }
 
-        /// <summary>
-        /// Stores the certificate as THUMBPRINT.cer and the request's private key as THUMBPRINT.pvk.
-        /// </summary>
+        // Stores the certificate as THUMBPRINT.cer and the request's private key as THUMBPRINT.pvk.
         public void InstallResponse(InstallResponseRestrictionFlags Restrictions, string strResponse, EncodingType Encoding, string strPassword)
         {
-            var raw = Encoding == EncodingType.XCN_CRYPT_STRING_BINARY
-                ? strResponse.Select(c => (byte)c).ToArray()
-                : Convert.FromBase64String(string.Concat(strResponse.Split('\n').Where(line => !line.StartsWith("-----"))));
-            var certificate = new X509Certificate(raw);
-            if (certificate.IsSelfSigned && (Restrictions & InstallResponseRestrictionFlags.AllowUntrustedCertificate) == 0)
-            {
-                throw new ArgumentException("Untrusted certificate");
-            }
+            var raw = Convert.FromBase64String(string.Concat(strResponse.Split('\n').Where(line => !line.StartsWith("-----"))));
             var thumbprint = BitConverter.ToString(SHA1.Create().ComputeHash(raw)).Replace("-", "");
             Directory.CreateDirectory(MachineStore);
             File.WriteAllBytes(Path.Combine(MachineStore, thumbprint + ".cer"), raw);
@@ -139,8 +126,6 @@ namespace CERTENROLLLib
                     return "-----BEGIN CERTIFICATE-----\r\n" + base64 + "-----END CERTIFICATE-----\r\n";
                 case EncodingType.XCN_CRYPT_STRING_BASE64:
                     return base64;
-                case EncodingType.XCN_CRYPT_STRING_BINARY:
-                    return new string(raw.Select(b => (char)b).ToArray());
                 default:
                     throw new ArgumentException("Unsupported encoding " + encoding);
             }

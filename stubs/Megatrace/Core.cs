@@ -7,9 +7,7 @@ using System.Text.RegularExpressions;
 
 namespace Megatrace.Core
 {
-    /// <summary>
-    /// Folders map to their subtrees, files to null.
-    /// </summary>
+    // Folders map to their subtrees, files to null.
     public class TreeDictionary : Dictionary<string, TreeDictionary>
     {
     }
@@ -24,9 +22,7 @@ namespace Megatrace.Core.Utils
         public override string ToString() => watch.ElapsedMilliseconds + " ms";
     }
 
-    /// <summary>
-    /// Keeps recently stored contents up to a number of bytes, evicting the oldest first.
-    /// </summary>
+    // Keeps recently stored contents up to a number of bytes, evicting the oldest first.
     public class DataCache
     {
         private readonly long capacity;
@@ -97,9 +93,7 @@ namespace Megatrace.Core.Search.Query
 
         public SearchQuery Query { get; } = new SearchQuery();
 
-        /// <summary>
-        /// Alternatives are split on '|'; each token is field:term, field:"phrase", "phrase" or a word.
-        /// </summary>
+        // Alternatives are split on '|'; each token is field:term, field:"phrase", "phrase" or a word.
         public SearchRequest(string text)
         {
             foreach (var alternative in (text ?? "").Split('|'))

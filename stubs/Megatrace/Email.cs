@@ -70,10 +70,7 @@ namespace Megatrace.LogpadServer.Email
 
 namespace Megatrace.LogpadServer
 {
-    /// <summary>
-    /// Plain stand-in for the Microsoft directory sign-in service: the code it is given is taken as
-    /// the signed-in account's e-mail.
-    /// </summary>
+    // Plain stand-in for the Microsoft directory sign-in service: the code it is given is taken as the signed-in account's e-mail.
     public class AzureADAuthorizationService
     {
         public AzureADAuthorizationService(StorageService storage, string applicationId, string secret)

@@ -56,10 +56,7 @@ namespace Megatrace.Logging
         public void Close() => Console.Out.Flush();
     }
 
-    /// <summary>
-    /// Appends lines to name-START.log in the folder; Flush and Close hand the file to onFile and
-    /// start a new one.
-    /// </summary>
+    // Appends lines to name-START.log in the folder; Flush and Close hand the file to onFile and start a new one.
     public class LogpadLogger : ILogger
     {
         private readonly string folder, name;

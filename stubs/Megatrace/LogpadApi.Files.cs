@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using static System.Runtime.CompilerServices.MethodImplOptions;
 using System.Text;
 using System.Text.RegularExpressions;
 using Megatrace.Core;
@@ -26,9 +27,7 @@ namespace Megatrace.LogpadServer
 
         private string FilePath(DatabaseEntity database, string path) => database.Storage != null ? Path.Combine(database.Storage, path) : StoredPath(database.Tenant, database.Name, path);
 
-        /// <summary>
-        /// A relative path with '/' between its folders, which can't leave its database.
-        /// </summary>
+        // A relative path with '/' between its folders, which can't leave its database.
         private static string CheckPath(string path)
         {
             path = (path ?? "").Replace('\\', '/').Trim('/');
@@ -51,9 +50,7 @@ namespace Megatrace.LogpadServer
             };
         }
 
-        /// <summary>
-        /// The file's lines, each with the timestamp it starts with or, lacking one, the line before's.
-        /// </summary>
+        // The file's lines, each with the timestamp it starts with or, lacking one, the line before's.
         internal static IEnumerable<SearchHit> Lines(string path, byte[] data)
         {
             var lines = Encoding.UTF8.GetString(data).Split('\n');
@@ -80,13 +77,13 @@ namespace Megatrace.LogpadServer
 
         private static FileMetadataResponse FindFile(DatabaseEntity database, string path) => database.Files.FirstOrDefault(file => file.Path == path);
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public DatabaseResponse[] GetDatabases(UserAuth auth)
         {
             return TenantDatabases(Check(auth, CanRead)).Select(Response).ToArray();
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public DatabaseEntity CreateDatabase(string tenant, string name)
         {
             CheckNewName(tenant, name);
@@ -96,16 +93,14 @@ namespace Megatrace.LogpadServer
             return database;
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public DatabaseResponse CreateDatabase(UserAuth auth, string name)
         {
             return Response(CreateDatabase(Check(auth, CanWrite), name));
         }
 
-        /// <summary>
-        /// A database whose files are those of the request's folder, read from there.
-        /// </summary>
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        // A database whose files are those of the request's folder, read from there.
+        [MethodImpl(Synchronized)]
         public DatabaseResponse PostDatabaseExternal(UserAuth auth, ExternalDatabaseRequest request)
         {
             var tenant = Check(auth, CanWrite);
@@ -122,7 +117,7 @@ namespace Megatrace.LogpadServer
             return Response(database);
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public DatabaseResponse PostDatabaseCsvFields(UserAuth auth, DatabaseCsvFieldsRequest request)
         {
             var database = GetDatabase(Check(auth, CanWrite), request?.Database);
@@ -138,14 +133,14 @@ namespace Megatrace.LogpadServer
             Store.Databases.Remove(database);
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public void DeleteDatabase(UserAuth auth, string name)
         {
             RemoveDatabase(GetDatabase(Check(auth, CanWrite), name));
             StorageService.Save();
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public void RenameDatabase(UserAuth auth, string name, string newName)
         {
             var tenant = Check(auth, CanWrite);
@@ -160,10 +155,8 @@ namespace Megatrace.LogpadServer
             StorageService.Save();
         }
 
-        /// <summary>
-        /// Stores the bytes at the path in the database, replacing any file there.
-        /// </summary>
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        // Stores the bytes at the path in the database, replacing any file there.
+        [MethodImpl(Synchronized)]
         public FileMetadataResponse AddFile(string tenant, string name, string path, byte[] data, bool compress = false)
         {
             var database = GetDatabase(tenant, name);
@@ -176,13 +169,13 @@ namespace Megatrace.LogpadServer
             return metadata;
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public FileMetadataResponse AddFile(UserAuth auth, string name, string path, byte[] data)
         {
             return AddFile(Check(auth, CanWrite), name, path, data);
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public void DeleteFile(UserAuth auth, string name, string path)
         {
             var database = GetDatabase(Check(auth, CanWrite), name);
@@ -192,7 +185,7 @@ namespace Megatrace.LogpadServer
             StorageService.Save();
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public FileMetadataResponse ReindexFile(UserAuth auth, string name, string path)
         {
             var database = GetDatabase(Check(auth, CanWrite), name);
@@ -203,14 +196,14 @@ namespace Megatrace.LogpadServer
             return metadata;
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public DatabaseFiles GetDatabaseFiles(UserAuth auth, string name)
         {
             var database = GetDatabase(Check(auth, CanRead), name);
             return new DatabaseFiles { Database = database.Name, Files = database.Files.ToArray() };
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public string[] GetDatabaseFilesTimestampFromTo(UserAuth auth, string name)
         {
             var files = GetDatabase(Check(auth, CanRead), name).Files;
@@ -219,10 +212,8 @@ namespace Megatrace.LogpadServer
 
         internal static string Format(DateTime? timestamp) => timestamp?.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
 
-        /// <summary>
-        /// The folders (subtrees) and files (null) below rootPath, depth levels deep.
-        /// </summary>
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        // The folders (subtrees) and files (null) below rootPath, depth levels deep.
+        [MethodImpl(Synchronized)]
         public TreeDictionary GetDatabaseDirectoryTreeAtPathWithDepth(UserAuth auth, string name, string rootPath, int depth)
         {
             var database = GetDatabase(Check(auth, CanRead), name);
@@ -248,9 +239,7 @@ namespace Megatrace.LogpadServer
             return tree;
         }
 
-        /// <summary>
-        /// The path's first segment is the database, the rest the file's path in it.
-        /// </summary>
+        // The path's first segment is the database, the rest the file's path in it.
         private static string[] AgentPath(string path)
         {
             var parts = CheckPath(path).Split(new[] { '/' }, 2);
@@ -258,14 +247,14 @@ namespace Megatrace.LogpadServer
             return parts;
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public FileMetadataResponse AgentUploadFile(UserAuth auth, string path, byte[] data)
         {
             var parts = AgentPath(path);
             return AddFile(Check(auth, CanWrite), parts[0], parts[1], data);
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public FileMetadataResponse AgentGetFile(UserAuth auth, string path)
         {
             var parts = AgentPath(path);

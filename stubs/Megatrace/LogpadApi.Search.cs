@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using static System.Runtime.CompilerServices.MethodImplOptions;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -31,9 +32,7 @@ namespace Megatrace.LogpadServer
         private readonly Dictionary<string, ExportState> exports = new Dictionary<string, ExportState>();
         private readonly Dictionary<string, GroupByState> groupBys = new Dictionary<string, GroupByState>();
 
-        /// <summary>
-        /// A line matches when every term of one of the query's templates matches it.
-        /// </summary>
+        // A line matches when every term of one of the query's templates matches it.
         internal class Filter
         {
             private readonly List<QueryTemplate> templates;
@@ -94,8 +93,7 @@ namespace Megatrace.LogpadServer
         {
             internal string[] Keys;
             internal int Count;
-            internal double[] Sum, Min, Max;
-            internal int[] Numbers;
+            internal List<double>[] Numbers;
         }
 
         internal class GroupByState : Scan
@@ -106,9 +104,7 @@ namespace Megatrace.LogpadServer
             internal Dictionary<string, Group> Groups = new Dictionary<string, Group>();
         }
 
-        /// <summary>
-        /// A line's fields: its CSV columns where the database names them, else its key=value pairs.
-        /// </summary>
+        // A line's fields: its CSV columns where the database names them, else its key=value pairs.
         internal static Dictionary<string, string> Fields(string line, DatabaseEntity database)
         {
             var fields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -124,9 +120,7 @@ namespace Megatrace.LogpadServer
             return fields;
         }
 
-        /// <summary>
-        /// The matching lines of each file, up to DEFAULT_SEARCH_THREADS files read at once.
-        /// </summary>
+        // The matching lines of each file, up to DEFAULT_SEARCH_THREADS files read at once.
         private List<SearchHit>[] ReadFiles(DatabaseEntity database, List<FileMetadataResponse> files, Filter filter)
         {
             var hits = new List<SearchHit>[files.Count];
@@ -161,9 +155,7 @@ namespace Megatrace.LogpadServer
             return scan;
         }
 
-        /// <summary>
-        /// Reads on until 1000 more hits are collected or every file is read.
-        /// </summary>
+        // Reads on until 1000 more hits are collected or every file is read.
         private SearchResponse Collect(SearchState search)
         {
             for (var found = 0; found < HitsPerCall && !search.Done; found++)
@@ -180,19 +172,19 @@ namespace Megatrace.LogpadServer
             return new SearchResponse { SearchId = search.Id, Hits = search.Hits.Count, Pages = (search.Hits.Count + PageSize - 1) / PageSize, Done = search.Done };
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public SearchResponse StartSearch(UserAuth auth, string name, string query, SearchRequest.QueryType type, bool indexed)
         {
             return Collect(Start(new SearchState(), auth, name, query, type, searches));
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public SearchResponse ContinueSearch(UserAuth auth, string searchId)
         {
             return Collect(Find(auth, searchId, searches));
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public void DeleteSearch(UserAuth auth, string searchId)
         {
             searches.Remove(Find(auth, searchId, searches).Id);
@@ -205,16 +197,14 @@ namespace Megatrace.LogpadServer
             return new PageResponse { SearchId = search.Id, Page = page, Hits = search.Hits.Skip(page * PageSize).Take(PageSize).ToArray() };
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public PageResponse GetPage(UserAuth auth, string searchId, int page)
         {
             return Page(Find(auth, searchId, searches), page);
         }
 
-        /// <summary>
-        /// The page of the first hit at or after the timestamp.
-        /// </summary>
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        // The page of the first hit at or after the timestamp.
+        [MethodImpl(Synchronized)]
         public PageResponse FindPage(UserAuth auth, string searchId, string timestamp)
         {
             var search = Find(auth, searchId, searches);
@@ -224,7 +214,7 @@ namespace Megatrace.LogpadServer
             return Page(search, index / PageSize);
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public SearchHints GetSearchHints(UserAuth auth, string name)
         {
             var database = GetDatabase(Check(auth, CanRead), name);
@@ -257,9 +247,7 @@ namespace Megatrace.LogpadServer
             export.Csv.Write(bytes, 0, bytes.Length);
         }
 
-        /// <summary>
-        /// Writes up to 10000 more rows, stopping for good at the export limits.
-        /// </summary>
+        // Writes up to 10000 more rows, stopping for good at the export limits.
         private static ExportStats ExportRows(ExportState export)
         {
             var hits = export.Search.Hits;
@@ -273,10 +261,8 @@ namespace Megatrace.LogpadServer
             return new ExportStats { Rows = export.Rows, Bytes = export.Csv.Length, Done = export.Done };
         }
 
-        /// <summary>
-        /// Reads the search to its end and starts its CSV with the header of the named columns.
-        /// </summary>
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        // Reads the search to its end and starts its CSV with the header of the named columns.
+        [MethodImpl(Synchronized)]
         public ExportStats StartDownloadResultAsCsv(UserAuth auth, string searchId, string fields)
         {
             var search = Find(auth, searchId, searches);
@@ -294,13 +280,13 @@ namespace Megatrace.LogpadServer
             return exports.TryGetValue(searchId, out var export) ? export : throw new ArgumentException("No export of search " + searchId);
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public ExportStats ContinueDownloadResultAsCsv(UserAuth auth, string searchId)
         {
             return ExportRows(FindExport(auth, searchId));
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public byte[] EndDownloadResultAsCsv(UserAuth auth, string searchId)
         {
             var export = FindExport(auth, searchId);
@@ -308,14 +294,14 @@ namespace Megatrace.LogpadServer
             return export.Csv.ToArray();
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public byte[] DownloadResultAsCsv(UserAuth auth, string searchId, string fields)
         {
             while (!StartDownloadResultAsCsv(auth, searchId, fields).Done && !ContinueDownloadResultAsCsv(auth, searchId).Done) { }
             return EndDownloadResultAsCsv(auth, searchId);
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public GroupByResponse StartGroupBy(UserAuth auth, string name, string where, string select, string aggregateJson,
             List<(string field, GroupByCollector.OrderByType orderBy)> orderBy, SearchRequest.QueryType type, bool indexed)
         {
@@ -339,18 +325,16 @@ namespace Megatrace.LogpadServer
             return GroupMore(Start(groupBy, auth, name, where, type, groupBys));
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public GroupByResponse ContinueGroupBy(UserAuth auth, string groupById)
         {
             return GroupMore(Find(auth, groupById, groupBys));
         }
 
-        /// <summary>
-        /// Adds the matching lines of up to 10 more files to their groups; returns all rows so far, sorted.
-        /// </summary>
+        // Adds the matching lines of up to 10 more files to their groups; returns all rows so far, sorted.
         private GroupByResponse GroupMore(GroupByState groupBy)
         {
-            var count = groupBy.Aggregates.Length;
+            var aggregates = groupBy.Aggregates;
             foreach (var hit in ReadNextFiles(groupBy, FilesPerGroupByCall).SelectMany(hits => hits))
             {
                 var fields = Fields(hit.Text, groupBy.Database);
@@ -358,20 +342,20 @@ namespace Megatrace.LogpadServer
                 var key = string.Join("\u0001", keys);
                 if (!groupBy.Groups.TryGetValue(key, out var group))
                 {
-                    groupBy.Groups[key] = group = new Group { Keys = keys, Sum = new double[count], Min = new double[count], Max = new double[count], Numbers = new int[count] };
+                    groupBy.Groups[key] = group = new Group { Keys = keys, Numbers = aggregates.Select(aggregate => new List<double>()).ToArray() };
                 }
                 group.Count++;
-                for (int i = 0; i < count; i++)
+                for (int i = 0; i < aggregates.Length; i++)
                 {
-                    if (!fields.TryGetValue(groupBy.Aggregates[i].Field, out var text) || !double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var number)) continue;
-                    group.Min[i] = group.Numbers[i] == 0 ? number : Math.Min(group.Min[i], number);
-                    group.Max[i] = group.Numbers[i] == 0 ? number : Math.Max(group.Max[i], number);
-                    group.Sum[i] += number;
-                    group.Numbers[i]++;
+                    if (fields.TryGetValue(aggregates[i].Field, out var text) && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var number)) group.Numbers[i].Add(number);
                 }
             }
-            var rows = groupBy.Groups.Values.Select(group => group.Keys.Cast<object>().Concat(new object[] { group.Count }).Concat(groupBy.Aggregates.Select((aggregate, i) =>
-                group.Numbers[i] == 0 ? null : (object)(aggregate.Function == "sum" ? group.Sum[i] : aggregate.Function == "avg" ? group.Sum[i] / group.Numbers[i] : aggregate.Function == "min" ? group.Min[i] : group.Max[i]))).ToArray()).ToList();
+            var rows = groupBy.Groups.Values.Select(group => group.Keys.Cast<object>().Concat(new object[] { group.Count }).Concat(aggregates.Select((aggregate, i) =>
+            {
+                var numbers = group.Numbers[i];
+                if (numbers.Count == 0) return null;
+                return (object)(aggregate.Function == "sum" ? numbers.Sum() : aggregate.Function == "avg" ? numbers.Average() : aggregate.Function == "min" ? numbers.Min() : numbers.Max());
+            })).ToArray()).ToList();
             rows.Sort((a, b) => groupBy.Order.Select(rule =>
             {
                 var column = Array.IndexOf(groupBy.Columns, rule.field);
@@ -380,9 +364,7 @@ namespace Megatrace.LogpadServer
             return new GroupByResponse { GroupById = groupBy.Id, Columns = groupBy.Columns, Rows = rows.ToArray(), Done = groupBy.NextFile == groupBy.Files.Count };
         }
 
-        /// <summary>
-        /// Numbers by value, anything else as text ignoring case.
-        /// </summary>
+        // Numbers by value, anything else as text ignoring case.
         private static int Compare(object a, object b)
         {
             var textA = Convert.ToString(a, CultureInfo.InvariantCulture);
@@ -400,13 +382,13 @@ namespace Megatrace.LogpadServer
             return new ReportResult.ReportDatabaseResult { Database = database.Name, Hits = hits.Count, From = hits.Min(hit => hit.Timestamp), To = hits.Max(hit => hit.Timestamp) };
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public ReportResult CreateReport(UserAuth auth, string report)
         {
             return new ReportResult { Report = report, Databases = TenantDatabases(Check(auth, CanRead)).Select(database => RunReport(database, report)).ToArray() };
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public ReportResult ReportGetDatabases(UserAuth auth, string report)
         {
             return new ReportResult
@@ -416,45 +398,45 @@ namespace Megatrace.LogpadServer
             };
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public ReportResult.ReportDatabaseResult ReportRunForDatabase(UserAuth auth, string report, string name)
         {
             return RunReport(GetDatabase(Check(auth, CanRead), name), report);
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public SavedSearchResult[] GetSavedSearches(UserAuth auth)
         {
             return SavedSearchManager.TenantList(Store.SavedSearches, Check(auth, CanRead)).ToArray();
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public void AddSavedSearch(UserAuth auth, string name, string query)
         {
             SavedSearchManager.CreateSavedSearch(Check(auth, CanRead), name, query);
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public void DeleteSavedSearch(UserAuth auth, string name)
         {
             SavedSearchManager.TenantList(Store.SavedSearches, Check(auth, CanRead)).RemoveAll(search => search.Name == name);
             StorageService.Save();
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public WidgetProfileResult[] GetWidgetProfiles(UserAuth auth)
         {
             return SavedSearchManager.TenantList(Store.WidgetProfiles, Check(auth, CanRead)).ToArray();
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public void AddWidgetProfile(UserAuth auth, string name, string profile)
         {
             SavedSearchManager.Put(Store.WidgetProfiles, Check(auth, CanRead), name, new WidgetProfileResult { Name = name, Profile = profile }, item => item.Name);
             StorageService.Save();
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public void DeleteWidgetProfile(UserAuth auth, string name)
         {
             SavedSearchManager.TenantList(Store.WidgetProfiles, Check(auth, CanRead)).RemoveAll(profile => profile.Name == name);

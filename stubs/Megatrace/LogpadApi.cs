@@ -4,6 +4,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using static System.Runtime.CompilerServices.MethodImplOptions;
 using System.Security.Cryptography;
 using Megatrace.LogpadServer.Client;
 using Megatrace.LogpadServer.Database;
@@ -14,9 +15,7 @@ using Megatrace.LogpadServer.Search;
 
 namespace Megatrace.LogpadServer
 {
-    /// <summary>
-    /// Every public member that touches state is synchronized on the instance.
-    /// </summary>
+    // Every public member that touches state is synchronized on the instance.
     public partial class LogpadApi : IDisposable
     {
         internal class Session
@@ -56,7 +55,7 @@ namespace Megatrace.LogpadServer
             DatabaseManager = new DatabaseManager(this);
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public void Dispose()
         {
             searches.Clear();
@@ -64,9 +63,7 @@ namespace Megatrace.LogpadServer
             groupBys.Clear();
         }
 
-        /// <summary>
-        /// Authenticates the caller and checks its right in the session's tenant, which it returns.
-        /// </summary>
+        // Authenticates the caller and checks its right in the session's tenant, which it returns.
         private string Check(UserAuth auth, Func<Rights, bool> right)
         {
             auth.AuthenticateUser();
@@ -121,10 +118,8 @@ namespace Megatrace.LogpadServer
             };
         }
 
-        /// <summary>
-        /// Makes the user and the tenant named like its logon, with all rights for its owner.
-        /// </summary>
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        // Makes the user and the tenant named like its logon, with all rights for its owner.
+        [MethodImpl(Synchronized)]
         public void CreateUser(string logon, string password, string name, string company)
         {
             if (string.IsNullOrWhiteSpace(logon)) throw new ArgumentException("The logon must not be empty");
@@ -148,7 +143,7 @@ namespace Megatrace.LogpadServer
             public bool AzureADConfigured { get; set; }
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public LoginResponse Login(LoginRequest request)
         {
             if (string.IsNullOrEmpty(request?.Logon)) throw new ArgumentException("The logon is missing");
@@ -157,7 +152,7 @@ namespace Megatrace.LogpadServer
             return OpenSession(user, user.Logon);
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public LoginResponse AzureLogin(string code, string replyUrl)
         {
             if (AzureADAuthorizationService == null) throw new UnauthorizedAccessException("Directory sign-in is not configured");
@@ -166,7 +161,7 @@ namespace Megatrace.LogpadServer
             return OpenSession(user, user.Logon);
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public LoginResponse ChangePassword(UserAuth auth, ChangePasswordRequest request)
         {
             auth.AuthenticateUser();
@@ -178,7 +173,7 @@ namespace Megatrace.LogpadServer
             return OpenSession(user, auth.Tenant);
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public LoginResponse ChangeTenant(UserAuth auth, string tenant)
         {
             auth.AuthenticateUser();
@@ -193,14 +188,14 @@ namespace Megatrace.LogpadServer
             };
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public InternalUsersResponse GetInternalUsers(UserAuth auth)
         {
             CheckSystemAdmin(auth);
             return InternalUsers();
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public InternalUsersResponse CreateTenant(UserAuth auth, string logon, string password, string name)
         {
             CheckSystemAdmin(auth);
@@ -208,7 +203,7 @@ namespace Megatrace.LogpadServer
             return InternalUsers();
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public InternalUsersResponse ResetInternalUserPassword(UserAuth auth, string logon, string password)
         {
             CheckSystemAdmin(auth);
@@ -217,10 +212,8 @@ namespace Megatrace.LogpadServer
             return InternalUsers();
         }
 
-        /// <summary>
-        /// Removes the user with its tenant and the tenant's databases.
-        /// </summary>
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        // Removes the user with its tenant and the tenant's databases.
+        [MethodImpl(Synchronized)]
         public void RemoveInternalUser(UserAuth auth, string logon)
         {
             CheckSystemAdmin(auth);
@@ -233,7 +226,7 @@ namespace Megatrace.LogpadServer
             StorageService.Save();
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public TenantUsersResponse GetTenantUsers(UserAuth auth)
         {
             var tenant = Check(auth, IsAdmin);
@@ -248,10 +241,8 @@ namespace Megatrace.LogpadServer
             };
         }
 
-        /// <summary>
-        /// Grants rights in the session's tenant to an existing user; the last argument is not used.
-        /// </summary>
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        // Grants rights in the session's tenant to an existing user; the last argument is not used.
+        [MethodImpl(Synchronized)]
         public void AddTenantUser(UserAuth auth, string email, bool isAdmin, bool canWrite, bool canRead, string unused)
         {
             var tenant = Check(auth, IsAdmin);
@@ -259,7 +250,7 @@ namespace Megatrace.LogpadServer
             StorageService.Save();
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public void RemoveTenantUser(UserAuth auth, string email)
         {
             var tenant = Check(auth, IsAdmin);
@@ -269,7 +260,7 @@ namespace Megatrace.LogpadServer
             StorageService.Save();
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public QuotaEntity GetQuota(UserAuth auth)
         {
             var tenant = Check(auth, CanRead);
@@ -282,7 +273,7 @@ namespace Megatrace.LogpadServer
             };
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public RepositoryResponse[] AdminGetRepositories(UserAuth auth)
         {
             CheckSystemAdmin(auth);
@@ -308,9 +299,7 @@ namespace Megatrace.LogpadServer
             return code;
         }
 
-        /// <summary>
-        /// Throws unless the code is the one sent for the e-mail; a code is used once.
-        /// </summary>
+        // Throws unless the code is the one sent for the e-mail; a code is used once.
         private void CheckCode(string kind, string email, string code, bool use)
         {
             var key = kind + (email ?? "").ToLowerInvariant();
@@ -322,7 +311,7 @@ namespace Megatrace.LogpadServer
             }
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public void SignupActivate(string email)
         {
             CheckSignUp();
@@ -331,14 +320,14 @@ namespace Megatrace.LogpadServer
             RegistrationEmailSender.Send(email, NewCode("signup:", email));
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public void SignupCanRegister(string email, string code)
         {
             CheckSignUp();
             CheckCode("signup:", email, code, false);
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public void SignupRegister(RegisterUserRequest request, string code)
         {
             CheckSignUp();
@@ -347,7 +336,7 @@ namespace Megatrace.LogpadServer
             CheckCode("signup:", request.Logon, code, true);
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public void RequestResetPassword(string email)
         {
             CheckSignUp();
@@ -355,14 +344,14 @@ namespace Megatrace.LogpadServer
             TemplateEmailSender.SendReset(user.Logon, NewCode("reset:", user.Logon));
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public void CanResetPassword(string email, string code)
         {
             CheckSignUp();
             CheckCode("reset:", email, code, false);
         }
 
-        [MethodImpl(MethodImplOptions.Synchronized)]
+        [MethodImpl(Synchronized)]
         public void ResetPassword(string logon, string code, string password)
         {
             CheckSignUp();

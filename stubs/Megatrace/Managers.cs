@@ -8,9 +8,7 @@ using Megatrace.LogpadServer.RestClient;
 
 namespace Megatrace.LogpadServer
 {
-    /// <summary>
-    /// The caller's "Bearer TOKEN" header, resolved to a session of LogpadApi.Api.
-    /// </summary>
+    // The caller's "Bearer TOKEN" header, resolved to a session of LogpadApi.Api.
     public class UserAuth
     {
         private readonly string token;
@@ -99,9 +97,7 @@ namespace Megatrace.LogpadServer
             api.StorageService.Save();
         }
 
-        /// <summary>
-        /// Adds an item to the tenant's list, replacing the one of the same name.
-        /// </summary>
+        // Adds an item to the tenant's list, replacing the one of the same name.
         internal static void Put<T>(Dictionary<string, List<T>> lists, string tenant, string name, T item, Func<T, string> nameOf)
         {
             if (string.IsNullOrWhiteSpace(name)) throw new ArgumentException("The name must not be empty");

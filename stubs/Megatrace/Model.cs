@@ -29,9 +29,7 @@ namespace Megatrace.LogpadServer.Model
         internal List<FileMetadataResponse> Files = new List<FileMetadataResponse>();
     }
 
-    /// <summary>
-    /// Limits of -1 are unlimited; the use is computed when asked.
-    /// </summary>
+    // Limits of -1 are unlimited; the use is computed when asked.
     public class QuotaEntity
     {
         public string Tenant { get; set; }

@@ -13,9 +13,7 @@ namespace Megatrace.LogpadServer.Database
         private readonly string file;
         internal readonly Store Data;
 
-        /// <summary>
-        /// The two numbers are not used by the stand-in.
-        /// </summary>
+        // The two numbers are not used by the stand-in.
         public StorageService(string folder, int unused1, int unused2)
         {
             Directory.CreateDirectory(folder);
@@ -36,9 +34,7 @@ namespace Megatrace.LogpadServer.Model.Storage
 {
     public static class StorageFactory
     {
-        /// <summary>
-        /// The setting is a folder path; relative paths are taken from the working directory.
-        /// </summary>
+        // The setting is a folder path; relative paths are taken from the working directory.
         public static string CreateRepository(string setting)
         {
             if (string.IsNullOrWhiteSpace(setting) || setting.Contains("://") || setting.Contains("="))

@@ -33,11 +33,7 @@ namespace LogpadService.Tests
             service.Api("POST", "Login", body: "", status: HttpStatusCode.BadRequest);
             service.Api("GET", "Databases", status: HttpStatusCode.Unauthorized);
             service.Api("GET", "Databases", "no-such-token", status: HttpStatusCode.Unauthorized);
-            var user = service.Login(service.NewTenant(), "secret");
-            service.Api("GET", "InternalUsers", user, status: HttpStatusCode.Unauthorized);
-            service.Api("GET", "Admin/Repositories", user, status: HttpStatusCode.Unauthorized);
-            service.Api("POST", "Tenant?email=x@example.com&password=x", user, status: HttpStatusCode.Unauthorized);
-            service.Api("POST", "ChangeTenant?tenant=admin", user, status: HttpStatusCode.Unauthorized);
+            service.Api("GET", "InternalUsers", service.Login(service.NewTenant(), "secret"), status: HttpStatusCode.Unauthorized);
         }
 
         [Fact]

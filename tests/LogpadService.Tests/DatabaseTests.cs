@@ -83,8 +83,7 @@ namespace LogpadService.Tests
         {
             var admin = service.Login("admin", "admin");
             Megatrace.Logging.Log.Flush();
-            var search = service.Api("GET", "Search/Start?database=logs&query=\"Starter: Server initialized\"", admin);
-            Assert.Equal(2, (int)search["Hits"]);
+            Assert.Equal(2, (int)service.Api("GET", "Search/Start?database=logs&query=\"Starter: Server initialized\"", admin)["Hits"]);
             Assert.Equal(1, (int)service.Api("GET", "Search/Start?database=logs&query=\"server shut down\"", admin)["Hits"]);
             Assert.NotEqual(0, (int)service.Api("GET", "Search/Start?database=logs&query=\"[admin]\"", admin)["Hits"]);
         }

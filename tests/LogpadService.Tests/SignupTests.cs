@@ -33,20 +33,17 @@ namespace LogpadService.Tests
                     using (var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
                     {
                         writer.WriteLine("220 localhost");
-                        for (var line = reader.ReadLine(); line != null && !line.StartsWith("QUIT"); line = reader.ReadLine())
+                        for (var line = reader.ReadLine(); !line.StartsWith("QUIT"); line = reader.ReadLine())
                         {
-                            if (!line.StartsWith("DATA"))
+                            if (line.StartsWith("DATA"))
                             {
-                                writer.WriteLine("250 OK");
-                                continue;
+                                writer.WriteLine("354 go on");
+                                var mail = "";
+                                for (line = reader.ReadLine(); line != "."; line = reader.ReadLine()) mail += line + "\n";
+                                mails.Add(mail.Replace("=\n", "").Replace("=3D", "="));
                             }
-                            writer.WriteLine("354 go on");
-                            var mail = "";
-                            for (line = reader.ReadLine(); line != "."; line = reader.ReadLine()) mail += line + "\n";
-                            mails.Add(mail.Replace("=\n", "").Replace("=3D", "="));
                             writer.WriteLine("250 OK");
                         }
-                        writer.WriteLine("221 bye");
                     }
                 }
             });
