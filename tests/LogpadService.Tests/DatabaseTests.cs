@@ -17,8 +17,7 @@ namespace LogpadService.Tests
         public DatabaseTests(ServiceFixture service)
         {
             this.service = service;
-            token = service.Login(service.NewTenant(), "secret");
-            service.Api("POST", "Database?database=app", token);
+            token = service.NewTenantWithDatabase();
         }
 
         [Fact]

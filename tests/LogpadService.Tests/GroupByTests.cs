@@ -19,8 +19,7 @@ namespace LogpadService.Tests
         public GroupByTests(ServiceFixture service)
         {
             this.service = service;
-            token = service.Login(service.NewTenant(), "secret");
-            service.Api("POST", "Database?database=app", token);
+            token = service.NewTenantWithDatabase();
             service.Api("POST", "Database?database=other", token);
             for (var i = 10; i < 22; i++)
             {

@@ -14,8 +14,7 @@ namespace LogpadService.Tests
         public SearchTests(ServiceFixture service)
         {
             this.service = service;
-            token = service.Login(service.NewTenant(), "secret");
-            service.Api("POST", "Database?database=app", token);
+            token = service.NewTenantWithDatabase();
             var big = new StringBuilder();
             for (var i = 0; i < 1500; i++) big.AppendFormat("2026-01-01 10:{0:00}:{1:00} n={2} match\n", i / 60, i % 60, i);
             service.Api("POST", "File?database=app&path=big.log", token, big.ToString());

@@ -100,6 +100,16 @@ namespace LogpadService.Tests
             return logon;
         }
 
+        /// <summary>
+        /// A new tenant's session, with an empty database "app".
+        /// </summary>
+        public string NewTenantWithDatabase()
+        {
+            var token = Login(NewTenant(), "secret");
+            Api("POST", "Database?database=app", token);
+            return token;
+        }
+
         public void Dispose()
         {
             Service.StopService();
