@@ -232,8 +232,6 @@ namespace Megatrace.LogpadServer
             switch (column)
             {
                 case "Timestamp": value = Format(hit.Timestamp); break;
-                case "File": value = hit.File; break;
-                case "Line": value = hit.Line.ToString(CultureInfo.InvariantCulture); break;
                 case "Text": value = hit.Text; break;
                 default: Fields(hit.Text, database).TryGetValue(column, out value); break;
             }
@@ -305,6 +303,7 @@ namespace Megatrace.LogpadServer
         public GroupByResponse StartGroupBy(UserAuth auth, string name, string where, string select, string aggregateJson,
             List<(string field, GroupByCollector.OrderByType orderBy)> orderBy, SearchRequest.QueryType type, bool indexed)
         {
+            Check(auth, CanRead);
             var groupBy = new GroupByState { Select = (select ?? "").Split(',').Select(field => field.Trim()).Where(field => field != "").ToArray(), Order = orderBy };
             try
             {
