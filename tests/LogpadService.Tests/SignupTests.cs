@@ -40,7 +40,7 @@ namespace LogpadService.Tests
                                 writer.WriteLine("354 go on");
                                 var mail = "";
                                 for (line = reader.ReadLine(); line != "."; line = reader.ReadLine()) mail += line + "\n";
-                                mails.Add(mail.Replace("=\n", "").Replace("=3D", "="));
+                                mails.Add(mail);
                             }
                             writer.WriteLine("250 OK");
                         }
