@@ -158,15 +158,15 @@ namespace Megatrace.LogpadServer
         // Reads on until 1000 more hits are collected or every file is read.
         private SearchResponse Collect(SearchState search)
         {
-            for (var found = 0; found < HitsPerCall && !search.Done; found++)
+            for (var found = 0; found < HitsPerCall && !search.Done;)
             {
                 if (search.Pending.Count == 0)
                 {
                     foreach (var hit in ReadNextFiles(search, SearchOptions.DEFAULT_SEARCH_THREADS).SelectMany(hits => hits)) search.Pending.Enqueue(hit);
-                    found--;
                     continue;
                 }
                 search.Hits.Add(search.Pending.Dequeue());
+                found++;
             }
             search.Hits = search.Hits.OrderBy(hit => hit.Timestamp).ToList();
             return new SearchResponse { SearchId = search.Id, Hits = search.Hits.Count, Pages = (search.Hits.Count + PageSize - 1) / PageSize, Done = search.Done };

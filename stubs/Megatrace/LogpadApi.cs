@@ -265,11 +265,11 @@ namespace Megatrace.LogpadServer
         {
             var tenant = Check(auth, CanRead);
             var quota = Store.Quotas.First(q => q.Tenant == tenant);
-            var files = TenantDatabases(tenant).SelectMany(database => database.Files).ToList();
+            var usage = Usage(tenant);
             return new QuotaEntity
             {
                 Tenant = tenant, MaxDatabases = quota.MaxDatabases, MaxFiles = quota.MaxFiles, MaxBytes = quota.MaxBytes,
-                Databases = TenantDatabases(tenant).Count(), Files = files.Count, Bytes = files.Sum(file => file.Size)
+                Databases = usage.Databases, Files = usage.Files, Bytes = usage.Bytes
             };
         }
 
@@ -277,13 +277,14 @@ namespace Megatrace.LogpadServer
         public RepositoryResponse[] AdminGetRepositories(UserAuth auth)
         {
             CheckSystemAdmin(auth);
-            return Store.Users.Select(user => new RepositoryResponse
-            {
-                Tenant = user.Logon,
-                Databases = TenantDatabases(user.Logon).Count(),
-                Files = TenantDatabases(user.Logon).Sum(database => database.Files.Count),
-                Bytes = TenantDatabases(user.Logon).SelectMany(database => database.Files).Sum(file => file.Size)
-            }).ToArray();
+            return Store.Users.Select(user => Usage(user.Logon)).ToArray();
+        }
+
+        // What the tenant stores now.
+        private RepositoryResponse Usage(string tenant)
+        {
+            var files = TenantDatabases(tenant).SelectMany(database => database.Files).ToList();
+            return new RepositoryResponse { Tenant = tenant, Databases = TenantDatabases(tenant).Count(), Files = files.Count, Bytes = files.Sum(file => file.Size) };
         }
 
         private void CheckSignUp()
