@@ -219,9 +219,9 @@ namespace Megatrace.LogpadServer
         {
             var database = GetDatabase(Check(auth, CanRead), name);
             var fields = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var file in database.Files)
+            foreach (var line in ReadFiles(database, database.Files, new Filter("", SearchRequest.QueryType.Text)).SelectMany(lines => lines))
             {
-                foreach (var line in Lines(file.Path, FileRepository.Read(FilePath(database, file.Path)))) fields.UnionWith(Fields(line.Text, database).Keys);
+                fields.UnionWith(Fields(line.Text, database).Keys);
             }
             return new SearchHints { Database = database.Name, Fields = fields.ToArray() };
         }
