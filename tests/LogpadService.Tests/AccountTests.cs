@@ -20,7 +20,7 @@ namespace LogpadService.Tests
         [Fact]
         public void LoginGivesASessionOfTheUsersOwnTenant()
         {
-            var login = service.Api("POST", "Login", body: Body("admin", "admin"));
+            var login = service.Api("POST", "Login", body: Body("admin", "admin-password"));
             Assert.Equal("admin", (string)login["Tenant"]);
             Assert.True((bool)login["IsSystemAdmin"]);
             Assert.NotEmpty(service.Api("GET", "Databases", (string)login["Token"]));
@@ -59,7 +59,7 @@ namespace LogpadService.Tests
         [Fact]
         public void SystemAdminManagesInternalUsers()
         {
-            var admin = service.Login("admin", "admin");
+            var admin = service.Login("admin", "admin-password");
             var logon = service.NewTenant();
             var user = service.Api("GET", "InternalUsers", admin)["Users"].Single(u => (string)u["Logon"] == logon);
             Assert.Equal(new[] { logon }, user["Tenants"].Values<string>());
@@ -84,9 +84,9 @@ namespace LogpadService.Tests
             var quota = service.Api("GET", "Quota", token);
             Assert.Equal(new[] { 1L, 1L, 24L }, new[] { quota["Databases"], quota["Files"], quota["Bytes"] }.Select(v => (long)v));
             Assert.True((long)quota["MaxBytes"] > 0);
-            Assert.Equal(-1, (long)service.Api("GET", "Quota", service.Login("admin", "admin"))["MaxBytes"]);
+            Assert.Equal(-1, (long)service.Api("GET", "Quota", service.Login("admin", "admin-password"))["MaxBytes"]);
 
-            var row = service.Api("GET", "Admin/Repositories", service.Login("admin", "admin")).Single(r => (string)r["Tenant"] == logon);
+            var row = service.Api("GET", "Admin/Repositories", service.Login("admin", "admin-password")).Single(r => (string)r["Tenant"] == logon);
             Assert.Equal(new[] { 1L, 1L, 24L }, new[] { row["Databases"], row["Files"], row["Bytes"] }.Select(v => (long)v));
         }
 

@@ -80,7 +80,7 @@ namespace LogpadService.Tests
         [Fact]
         public void TheServersOwnLogGoesIntoTheLogsDatabase()
         {
-            var admin = service.Login("admin", "admin");
+            var admin = service.Login("admin", "admin-password");
             Megatrace.Logging.Log.Flush();
             Assert.Equal(2, (int)service.Api("GET", "Search/Start?database=logs&query=\"Starter: Server initialized\"", admin)["Hits"]);
             Assert.Equal(1, (int)service.Api("GET", "Search/Start?database=logs&query=\"server shut down\"", admin)["Hits"]);

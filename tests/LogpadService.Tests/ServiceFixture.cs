@@ -96,7 +96,7 @@ namespace LogpadService.Tests
         public string NewTenant(string password = "secret")
         {
             var logon = Guid.NewGuid().ToString("N").Substring(0, 8) + "@example.com";
-            Api("POST", "Tenant?email=" + logon + "&password=" + password, Login("admin", "admin"));
+            Api("POST", "Tenant?email=" + logon + "&password=" + password, Login("admin", "admin-password"));
             return logon;
         }
 

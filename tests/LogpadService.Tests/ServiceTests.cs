@@ -59,7 +59,7 @@ namespace LogpadService.Tests
         [Fact]
         public void ASecondStartFindsTheDataAndMakesNoSecondAdmin()
         {
-            var token = service.Login("admin", "admin");
+            var token = service.Login("admin", "admin-password");
             Assert.Single(service.Api("GET", "Databases", token), database => (string)database["Name"] == "logs");
             Assert.Single(service.Api("GET", "SavedSearches", token), search => (string)search["Name"] == "All events");
             Assert.Single(service.Api("GET", "InternalUsers", token)["Users"], user => (string)user["Logon"] == "admin");

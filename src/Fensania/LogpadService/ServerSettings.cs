@@ -10,10 +10,11 @@ namespace Fensania.LogpadService
         public static string Url { get { return ConfigurationManager.AppSettings["Url"]; } }
 
         /// <summary>
-        /// The administrator tenant and password are fixed values, not configurable.
+        /// The administrator tenant is a fixed value; its password, used when the administrator is
+        /// first created, is read from the settings.
         /// </summary>
         public static string AdminTenant { get { return "admin"; } }
-        public static string AdminPassword { get { return "admin"; } }
+        public static string AdminPassword { get { return ConfigurationManager.AppSettings["AdminPassword"]; } }
 
         public static string Storage { get { return ConfigurationManager.AppSettings["Storage"]; } }
 
