@@ -533,10 +533,9 @@ namespace Fensania.LogpadService {
                 // Read may return fewer bytes than asked, hence the loop advancing offset by what
                 // actually arrived.
                 var read = stream.Read(dataBytes, offset, Math.Min(1024 * 1024, dataBytes.Length - offset));
-                // A stream that ends early stops the loop, and the returned array keeps its
-                // declared length with the unread tail left as zeros; callers cannot tell a short
-                // body from a full one.
-                if(read <= 0) break;
+                // A stream that ends before the declared length is refused, so a short body is
+                // never taken for a full one.
+                if(read <= 0) throw new ArgumentException("Incomplete request body");
                 offset += read;
             }
             Log.Debug("asp: Read {0} bytes in {1}", cl, timer);
