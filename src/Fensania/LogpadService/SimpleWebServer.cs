@@ -139,8 +139,15 @@ namespace Fensania.LogpadService
             }
             catch (Exception ex)
             {
-                // Has no effect on the status if headers were already sent.
-                context.Response.StatusCode = 500;
+                // Throws once the headers were sent or the response was closed; the client then
+                // keeps what it got.
+                try
+                {
+                    context.Response.StatusCode = 500;
+                }
+                catch (InvalidOperationException)
+                {
+                }
                 Log.Error(ex, "Error handling response");
             }
             finally
