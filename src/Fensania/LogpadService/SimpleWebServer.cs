@@ -178,15 +178,17 @@ namespace Fensania.LogpadService
                     args = commandString.Substring(space + 1);
                 }
                 var psi = new ProcessStartInfo(command, args) { RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true };
-                var process = Process.Start(psi);
-                // Output is drained before WaitForExit so a full pipe buffer cannot block the
-                // child.
-                while (!process.StandardOutput.EndOfStream)
+                using (var process = Process.Start(psi))
                 {
-                    var line = process.StandardOutput.ReadLine();
-                    Log.Debug(">" + line);
+                    // Output is drained before WaitForExit so a full pipe buffer cannot block the
+                    // child.
+                    while (!process.StandardOutput.EndOfStream)
+                    {
+                        var line = process.StandardOutput.ReadLine();
+                        Log.Debug(">" + line);
+                    }
+                    process.WaitForExit();
                 }
-                process.WaitForExit();
             }
             catch (Exception e)
             {
