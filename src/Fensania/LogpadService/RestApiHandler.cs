@@ -77,10 +77,10 @@ namespace Fensania.LogpadService
         public static void RespondError(HttpListenerResponse response, string errorMessage, HttpStatusCode status)
         {
             response.StatusCode = (int)status;
-            var allhttpo = System.Text.Encoding.UTF8.GetBytes(errorMessage);
+            var errorBytes = Encoding.UTF8.GetBytes(errorMessage);
             response.ContentType = "text/plain; charset=utf-8";
-            response.ContentLength64 = allhttpo.Length;
-            response.OutputStream.Write(allhttpo, 0, allhttpo.Length);
+            response.ContentLength64 = errorBytes.Length;
+            response.OutputStream.Write(errorBytes, 0, errorBytes.Length);
             response.OutputStream.Flush();
         }
 
@@ -120,20 +120,20 @@ namespace Fensania.LogpadService
             else
             {
                 var result = JsonConvert.SerializeObject(data);
-                var allhttpo = System.Text.Encoding.UTF8.GetBytes(result);
+                var resultBytes = Encoding.UTF8.GetBytes(result);
 
                 var compressed = new MemoryStream();
                 compressed.SetLength(0);
                 var zipStream = new GZipStream(compressed, CompressionMode.Compress, true);
-                zipStream.Write(allhttpo, 0, allhttpo.Length);
+                zipStream.Write(resultBytes, 0, resultBytes.Length);
                 zipStream.Close();
 
-                allhttpo = compressed.ToArray();
+                resultBytes = compressed.ToArray();
 
                 response.ContentType = "application/json; charset=utf-8";
-                response.ContentLength64 = allhttpo.Length;
+                response.ContentLength64 = resultBytes.Length;
                 response.Headers["Content-Encoding"] = "gzip";
-                response.OutputStream.Write(allhttpo, 0, allhttpo.Length);
+                response.OutputStream.Write(resultBytes, 0, resultBytes.Length);
                 response.OutputStream.Flush();
             }
         }
