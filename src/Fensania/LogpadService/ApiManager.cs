@@ -117,7 +117,7 @@ namespace Fensania.LogpadService {
             absolutePath = verb + " " + absolutePath;
 
             // Check that the command exists
-            RequestProcessor processor = ROUTING.ContainsKey(absolutePath) ? ROUTING[absolutePath] : (RequestProcessor)null;
+            RequestProcessor processor = ROUTING.ContainsKey(absolutePath) ? ROUTING[absolutePath] : null;
             if(processor == null) throw new ArgumentException("Invalid command");
 
             // Parse parameters    
