@@ -334,7 +334,7 @@ namespace Fensania.LogpadService
                     while (listener.IsListening)
                     {
                         var ctx = listener.GetContext();
-                        ThreadPool.QueueUserWorkItem((_) => ProcessRequest((HttpListenerContext)_), ctx);
+                        ThreadPool.QueueUserWorkItem(state => ProcessRequest((HttpListenerContext)state), ctx);
                     }
                 }
                 catch (Exception e)
